@@ -20,7 +20,7 @@ public sealed class AppSettings
     [JsonPropertyName("uiCatalogStamp")]
     public int TrialRecognitionsUsed { get; set; }
 
-    public List<string> SummaryLines { get; set; } = [];
+    public List<string> SummaryLines { get; set; } = SummaryLineCatalog.DefaultEnabled().ToList();
 
     public List<string> SummaryLineOrder { get; set; } = [];
 

@@ -24,7 +24,7 @@ public static class PdfPages
         {
             bitmaps = Conversion.ToImages(
                 stream,
-                renderOptions: new RenderOptions(Dpi: RenderDpi));
+                options: new RenderOptions(Dpi: RenderDpi));
         }
         catch (Exception ex)
         {
