@@ -41,6 +41,7 @@ public sealed class Recognizer : IDisposable
         return results;
     }
 
+    /// <summary>The fields as the app saves them; the stand-in puts no canvas in the payload.</summary>
     public static Payload BuildViewModel(Results results, bool includeCanvas) => new()
     {
         DocType = results.DocType,

@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Runtime.Versioning;
 
 namespace MiveRia.Desktop.Tests;
 
+// The app is stood in for by a shell script, which runs on Linux.
+[SupportedOSPlatform("linux")]
 public class LauncherTests
 {
     [Fact]

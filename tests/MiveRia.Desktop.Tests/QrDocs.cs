@@ -66,7 +66,7 @@ internal static class QrDocs
             using Mat code = Code(text);
             using SKImage image = SKImage.FromEncodedData(code.ImEncode(".png"));
             SKCanvas page = pdf.BeginPage(300, 420);
-            page.DrawImage(image, SKRect.Create(50, 110, 200, 200));
+            page.DrawImage(image, SKRect.Create(50, 110, 200, 200), new SKSamplingOptions(SKFilterMode.Nearest));
             pdf.EndPage();
         }
 
