@@ -7,7 +7,7 @@ namespace MiveRia.Desktop.Tests;
 
 public class RecognitionTests
 {
-    internal static readonly string Passport = QrDocs.Text(
+    private static readonly string Passport = QrDocs.Text(
         "INTPASSPORT_2014",
         "Last_name_ru=ИВАНОВ",
         "First_name_ru=ИВАН",

@@ -11,7 +11,7 @@ namespace MiveRia.Desktop.Services.License;
 public static class LicenseService
 {
     /// <summary>Successful recognition runs allowed without a key.</summary>
-    public const int TrialRecognitions = 10;
+    internal const int TrialRecognitions = 10;
 
     private static readonly byte[] KeySecret = Encoding.UTF8.GetBytes("MiveRia.Desktop/activation/v1");
 
