@@ -46,16 +46,14 @@ public static class LicenseService
         return true;
     }
 
-    /// <summary>A counter below zero, which no run writes, counts as a used-up trial.</summary>
-    public static bool CanRecognize(AppSettings settings) =>
-        IsActive(settings) || settings.TrialRecognitionsUsed is >= 0 and < TrialRecognitions;
+    public static bool CanRecognize(AppSettings settings) => IsActive(settings) || TrialLeft(settings);
 
     public static string GateStatus(AppSettings settings)
     {
         if (IsActive(settings))
             return "Лицензия активна.";
 
-        if (CanRecognize(settings))
+        if (TrialLeft(settings))
         {
             var left = TrialRecognitions - settings.TrialRecognitionsUsed;
             return $"Пробный период: осталось распознаваний {left} из {TrialRecognitions}.";
@@ -73,6 +71,10 @@ public static class LicenseService
         settings.TrialRecognitionsUsed++;
         settings.Save();
     }
+
+    /// <summary>A counter below zero, which no run writes, counts as a used-up trial.</summary>
+    private static bool TrialLeft(AppSettings settings) =>
+        settings.TrialRecognitionsUsed is >= 0 and < TrialRecognitions;
 
     private static bool KeyMatches(string? key, string hardwareCode)
     {
