@@ -21,6 +21,7 @@ public class RecognitionTests
 
     private static readonly string Registration = QrDocs.Text(
         "INTPASSPORTADDR_2014",
+        @"Address=Г. МОСКВА\nУЛ. ТВЕРСКАЯ, Д. 7, КВ. 12",
         @"Stamp=Г. ТВЕРЬ\nУЛ. СОВЕТСКАЯ, Д. 3\n05.06.1998",
         @"Stamp=Г. МОСКВА\nУЛ. ТВЕРСКАЯ, Д. 7, КВ. 12\n12.03.2015");
 
@@ -150,7 +151,8 @@ public class RecognitionTests
 
     /// <summary>
     /// The frames of the paths recognised as RecognizerSession.RunBatchCore joins the stages, less
-    /// the previews (WPF bitmaps); also "label: document type" for each document read.
+    /// the previews (WPF bitmaps), with its rule that only a result of a known type with at least
+    /// one field makes a slice; also "label: document type" for each document read.
     /// </summary>
     internal static (List<DocSlice> Slices, List<string> Read) Recognize(params string[] paths)
     {
@@ -177,6 +179,8 @@ public class RecognitionTests
                     title = StsClassification.BlockTitle(role, stsRoleCounts[role]);
                 }
 
+                if (results.DocType == "NONE" || results.Ocr.Count == 0)
+                    continue;
                 var ocr = new Dictionary<string, string>(results.Ocr);
                 if (CargoFields.SummaryKind(results.DocType) == SummaryDocKind.PassportAddr)
                     RegistrationFields.ApplyToOcr(results, ocr);
