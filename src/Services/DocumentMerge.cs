@@ -65,7 +65,8 @@ public static class DocumentMerge
         if (num.Length >= 8)
             return "passport:num:" + num;
 
-        // The fingerprint has the form last|first|birth, each part normalized by NormalizeLoose.
+        // The fingerprint has the form last|first|birth, each part normalized by NormalizeLoose,
+        // and is empty when no part was read.
         string fio = FioFingerprint(slice);
         if (fio.Length > 0)
             return "passport:fio:" + fio;
@@ -256,6 +257,9 @@ public static class DocumentMerge
         string last = NormalizeLoose(Get(slice, "Last_name_ru"));
         string first = NormalizeLoose(Get(slice, "First_name_ru"));
         string born = NormalizeLoose(Get(slice, "Birth_date"));
+        // With no part read there is no fingerprint, so PassportKey falls back to the source file.
+        if (last.Length == 0 && first.Length == 0 && born.Length == 0)
+            return "";
         StringBuilder sb = new();
         sb.Append(last);
         sb.Append('|');

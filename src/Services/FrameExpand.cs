@@ -23,10 +23,10 @@ public static class FrameExpand
         foreach (string path in paths)
         {
             // Any failing path aborts the run with an empty list, and frames already taken from
-            // earlier files are discarded.
+            // earlier files are disposed.
             string? validated = InputPaths.ValidateForRun(path);
             if (validated is not null)
-                return (new List<ExpandedFrame>(), validated);
+                return (Discard(frames), validated);
 
             try
             {
@@ -35,14 +35,14 @@ public static class FrameExpand
             catch (Exception ex)
             {
                 return (
-                    new List<ExpandedFrame>(),
+                    Discard(frames),
                     Path.GetFileName(path) + ": " + ex.Message);
             }
 
             if (frames.Count > MaxParts)
             {
                 return (
-                    new List<ExpandedFrame>(),
+                    Discard(frames),
                     $"Слишком много кадров (>{MaxParts}). Разбейте загрузку.");
             }
         }
@@ -53,6 +53,16 @@ public static class FrameExpand
         return (frames, null);
     }
 
+    /// <summary>
+    /// Disposes the frames already built and gives the empty list that a failed run returns.
+    /// </summary>
+    private static List<ExpandedFrame> Discard(List<ExpandedFrame> frames)
+    {
+        foreach (ExpandedFrame frame in frames)
+            frame.Rgb.Dispose();
+        return new List<ExpandedFrame>();
+    }
+
     private static void AppendFile(string path, List<ExpandedFrame> frames)
     {
         string file = Path.GetFileName(path);
@@ -60,7 +70,7 @@ public static class FrameExpand
         if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
         {
             // Every page is rendered before splitting starts. Each page Mat is disposed by the
-            // using inside the loop.
+            // using inside the loop, and pages left after a failure by the finally.
             List<Mat> pages = PdfPages.RenderBgrPages(path);
             try
             {
@@ -72,6 +82,7 @@ public static class FrameExpand
             }
             finally
             {
+                ImageMat.DisposeAll(pages);
                 pages.Clear();
             }
 

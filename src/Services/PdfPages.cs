@@ -32,14 +32,23 @@ public static class PdfPages
         }
 
         List<Mat> pages = new();
-        foreach (SKBitmap bitmap in bitmaps)
+        try
         {
-            // Each bitmap is disposed right after conversion, because the Mat holds its own
-            // decoded pixels.
-            using (bitmap)
+            foreach (SKBitmap bitmap in bitmaps)
             {
-                pages.Add(BitmapToBgr(bitmap));
+                // Each bitmap is disposed right after conversion, because the Mat holds its own
+                // decoded pixels.
+                using (bitmap)
+                {
+                    pages.Add(BitmapToBgr(bitmap));
+                }
             }
+        }
+        catch
+        {
+            // Pages already converted are disposed before the failure goes on to the caller.
+            ImageMat.DisposeAll(pages);
+            throw;
         }
 
         // An empty PDF is an error, so callers never receive an empty list.

@@ -37,7 +37,7 @@ public static class Preview
         // OnLoad reads the whole file during EndInit, so no file handle stays open. Freeze lets
         // the bitmap be used from other threads.
         bitmap.CacheOption = BitmapCacheOption.OnLoad;
-        bitmap.UriSource = new Uri(path, UriKind.Absolute);
+        bitmap.UriSource = new Uri(Path.GetFullPath(path), UriKind.Absolute);
         bitmap.EndInit();
         bitmap.Freeze();
         return bitmap;

@@ -278,7 +278,8 @@ public static class RasterSplit
         int rows = bgr.Rows, cols = bgr.Cols;
         int x0 = Math.Max(0, box.X - DocCropPad), y0 = Math.Max(0, box.Y - DocCropPad);
         int x1 = Math.Min(cols, box.X + box.W + DocCropPad), y1 = Math.Min(rows, box.Y + box.H + DocCropPad);
-        return new Mat(bgr, new Rect(x0, y0, x1 - x0, y1 - y0)).Clone();
+        using var region = new Mat(bgr, new Rect(x0, y0, x1 - x0, y1 - y0));
+        return region.Clone();
     }
 
     private static List<(int X, int Y, int W, int H)> ReadingOrder(
@@ -310,21 +311,17 @@ public static class RasterSplit
     {
         // For odd widths the right half gets the extra column.
         int mid = bgr.Cols / 2;
-        return
-        [
-            new Mat(bgr, new Rect(0, 0, mid, bgr.Rows)).Clone(),
-            new Mat(bgr, new Rect(mid, 0, bgr.Cols - mid, bgr.Rows)).Clone(),
-        ];
+        using var left = new Mat(bgr, new Rect(0, 0, mid, bgr.Rows));
+        using var right = new Mat(bgr, new Rect(mid, 0, bgr.Cols - mid, bgr.Rows));
+        return [left.Clone(), right.Clone()];
     }
 
     private static List<Mat> TopBottom(Mat bgr)
     {
         int mid = bgr.Rows / 2;
-        return
-        [
-            new Mat(bgr, new Rect(0, 0, bgr.Cols, mid)).Clone(),
-            new Mat(bgr, new Rect(0, mid, bgr.Cols, bgr.Rows - mid)).Clone(),
-        ];
+        using var top = new Mat(bgr, new Rect(0, 0, bgr.Cols, mid));
+        using var bottom = new Mat(bgr, new Rect(0, mid, bgr.Cols, bgr.Rows - mid));
+        return [top.Clone(), bottom.Clone()];
     }
 
     private static List<Mat> FourQuadrants(Mat bgr)

@@ -10,7 +10,7 @@ namespace MiveRia.Desktop.Services;
 
 /// <summary>
 /// Holds one loaded Recognizer and lets only one batch run at a time; the _running flag is 0 when
-/// idle and 1 while a batch is in progress.
+/// idle and 1 while a batch is in progress or a reload swaps the recognizer.
 /// </summary>
 public sealed class RecognizerSession : IDisposable
 {
@@ -49,10 +49,20 @@ public sealed class RecognizerSession : IDisposable
                         quiet: true),
                     cancellationToken)
                 .ConfigureAwait(false);
-            // The old recognizer is disposed only after the new one is built, so a failed load
-            // leaves the previous one in place.
-            _recognizer?.Dispose();
-            _recognizer = r;
+            // A running batch holds the old recognizer, so the swap waits for the batch gate.
+            while (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
+                await Task.Delay(50).ConfigureAwait(false);
+            try
+            {
+                // The old recognizer is disposed only after the new one is built, so a failed load
+                // leaves the previous one in place.
+                _recognizer?.Dispose();
+                _recognizer = r;
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _running, 0);
+            }
             return (true, "Модели загружены.");
         }
         catch (Exception ex)

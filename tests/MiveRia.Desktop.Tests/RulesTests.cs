@@ -66,6 +66,9 @@ public class RulesTests
         Assert.Equal("МУЖ.", merged[0].Ocr["Sex_ru"]);
         Assert.Equal("scan.png — Паспорт РФ (+1 коп.)", merged[0].Source);
 
+        DocSlice Unread(string source) => Of("INTPASSPORT_2014") with { Source = source };
+        Assert.Equal(2, DocumentMerge.MergeForCargo([Unread("a.png — Паспорт РФ"), Unread("b.png — Паспорт РФ")]).Count);
+
         DocSlice Read(string name, double conf) =>
             Of("DL_2014", "Licence_number=99 01 123456", "Last_name_ru=" + name) with { Conf = new() { ["Last_name_ru"] = conf } };
         string Voted(params DocSlice[] copies) => DocumentMerge.MergeForCargo(copies).Single().Ocr["Last_name_ru"];
