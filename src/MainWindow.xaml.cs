@@ -91,7 +91,7 @@ public partial class MainWindow : Window
 
     private void ApplyZoomFromSettings()
     {
-        var percent = MiveRia.Desktop.Services.ZoomScale.ClampPercent(_settings.ZoomPercent);
+        var percent = ZoomScale.ClampPercent(_settings.ZoomPercent);
         ApplyZoomPercent(percent, persist: false);
     }
 
@@ -99,12 +99,12 @@ public partial class MainWindow : Window
     {
         // The value is clamped and rounded, so the slider, the label and the scale all show the
         // same whole percent.
-        percent = Math.Round(MiveRia.Desktop.Services.ZoomScale.ClampPercent(percent));
+        percent = Math.Round(ZoomScale.ClampPercent(percent));
 
         // The flag keeps ZoomSlider_ValueChanged from reacting to this programmatic update, so
         // only the persist argument decides whether the value is stored.
         _syncingZoom = true;
-        ZoomSlider.Value = MiveRia.Desktop.Services.ZoomScale.SliderFromPercent(percent);
+        ZoomSlider.Value = ZoomScale.SliderFromPercent(percent);
         ZoomPercentText.Text = $"{percent:0}%";
         var scale = percent / 100.0;
         PreviewScale.ScaleX = scale;
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        var root = MiveRia.Desktop.Services.ModelsRoot.TryFindRepositoryRoot();
+        var root = ModelsRoot.TryFindRepositoryRoot();
         if (root is null)
         {
             SetStatus("Не найден каталог document_processing/models. Запускайте из сборки проекта или задайте структуру репозитория.");
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var hint = MiveRia.Desktop.Services.ModelsRoot.MissingRuntimeHint(root);
+        var hint = ModelsRoot.MissingRuntimeHint(root);
         if (hint is not null)
         {
             SetStatus(hint);
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        MiveRia.Desktop.Services.ModelsRoot.Apply(root);
+        ModelsRoot.Apply(root);
         await LoadModelsAsync();
     }
 
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             _settings.DocumentListHeightShare = lh / lhSum;
 
         // The slider holds the current zoom, whether it came from the wheel or from dragging.
-        _settings.ZoomPercent = Math.Round(MiveRia.Desktop.Services.ZoomScale.PercentFromSlider(ZoomSlider.Value));
+        _settings.ZoomPercent = Math.Round(ZoomScale.PercentFromSlider(ZoomSlider.Value));
     }
 
     private void HorizontalSplitter_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         if (_syncingZoom || ZoomPercentText is null || PreviewScale is null)
             return;
 
-        var percent = Math.Round(MiveRia.Desktop.Services.ZoomScale.PercentFromSlider(e.NewValue));
+        var percent = Math.Round(ZoomScale.PercentFromSlider(e.NewValue));
         ZoomPercentText.Text = $"{percent:0}%";
         var v = percent / 100.0;
         PreviewScale.ScaleX = v;
@@ -449,12 +449,12 @@ public partial class MainWindow : Window
     private void PreviewPanel_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         // Only Ctrl alone zooms. Any other modifier combination scrolls normally.
-        if (Keyboard.Modifiers != System.Windows.Input.ModifierKeys.Control)
+        if (Keyboard.Modifiers != ModifierKeys.Control)
             return;
 
-        var percent = MiveRia.Desktop.Services.ZoomScale.PercentFromSlider(ZoomSlider.Value);
+        var percent = ZoomScale.PercentFromSlider(ZoomSlider.Value);
         // The step is 10 points per notch whatever the delta size, so 100% becomes 110%.
-        var step = e.Delta > 0 ? 10.0 : -10.0;
+        var step = e.Delta > 0 ? ZoomScale.WheelStepPercent : -ZoomScale.WheelStepPercent;
         ApplyZoomPercent(percent + step, persist: true);
         // The handler is attached to both the panel and the inner scroller. Marking the event
         // handled gives one zoom step per notch and stops the scroller from also scrolling.
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
 
         try
         {
-            MiveRia.Desktop.Services.ClipboardText.Set(_cargoSummary, this);
+            ClipboardText.Set(_cargoSummary, this);
             SetStatus("Сводка скопирована в буфер обмена.");
         }
         catch (Exception ex)
