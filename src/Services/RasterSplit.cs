@@ -173,7 +173,7 @@ public static class RasterSplit
         {
             var box = boxes[0];
             // One box covering 70% or more is the whole page, so no crop is made.
-            if ((double)box.Item3 * box.Item4 >= DocBlobSkipCropFrac * total)
+            if ((double)box.W * box.H >= DocBlobSkipCropFrac * total)
                 return null;
             // More than 2% dark pixels outside the padded box means other content would be lost.
             if (InkFractionOutside(bgr, box) > DocCropOutsideInkMax)
@@ -353,15 +353,15 @@ public static class RasterSplit
 
         using var f32 = new Mat();
         gray.ConvertTo(f32, MatType.CV_32FC1);
-        using var gx = new Mat();
-        using var gxAbs = new Mat();
+        using var gy = new Mat();
+        using var gyAbs = new Mat();
         // dy=1 responds to horizontal edges. Center rows must average more than 1.25× the side
         // edge strength.
-        Cv2.Sobel(f32, gx, MatType.CV_32FC1, 0, 1, 3, 1, 0, BorderTypes.Default);
+        Cv2.Sobel(f32, gy, MatType.CV_32FC1, 0, 1, 3, 1, 0, BorderTypes.Default);
         // Subtracting zero gives the absolute value of the derivative.
-        Cv2.Absdiff(gx, Scalar.All(0), gxAbs);
+        Cv2.Absdiff(gy, Scalar.All(0), gyAbs);
 
-        var rowEdge = MeanAlongAxis1(gxAbs);
+        var rowEdge = MeanAlongAxis1(gyAbs);
         if (CenterVsSides(rowEdge) <= RasterGutterEdgeMin) return false;
         return true;
     }
