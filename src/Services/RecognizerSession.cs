@@ -126,7 +126,6 @@ public sealed class RecognizerSession : IDisposable
             Quiet = true,
         };
 
-        var rows = new List<FieldRow>();
         var payloads = new List<Payload>();
         var slices = new List<DocSlice>();
         var documents = new List<DocumentPreviewItem>();
@@ -214,8 +213,6 @@ public sealed class RecognizerSession : IDisposable
         // Second pass runs on the merged slices and also rewrites Source on the rows just built.
         StsBackMatcher.Apply(finalSlices, documents, dedupedRows);
 
-        rows.Clear();
-        rows.AddRange(dedupedRows);
         var cargoSummaryText = CargoText.Build(finalSlices, settings);
 
         var statusMessage = recognized == 0
@@ -224,7 +221,7 @@ public sealed class RecognizerSession : IDisposable
 
         return (new BatchRunOutcome
         {
-            Rows = rows,
+            Rows = dedupedRows,
             Payloads = payloads,
             CargoSummaryText = cargoSummaryText,
             Slices = finalSlices,
